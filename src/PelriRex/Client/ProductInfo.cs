@@ -1,0 +1,6 @@
+namespace PelriRex.Client;
+
+internal static class ProductInfo
+{
+    public const string Version = "1.0.0";
+}
