@@ -32,7 +32,7 @@ app.MapPost("/api/v1/client/assignment", (HttpRequest http, AssignmentRequest re
 
 app.Run();
 
-internal sealed record AssignmentRequest(string? CurrentServerId, string ClientVersion, string Platform);
+internal sealed record AssignmentRequest(string? CurrentServerId);
 
 internal sealed record PanelSettings(string Token, int LeaseSeconds, Server[] Servers);
 

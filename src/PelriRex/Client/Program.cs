@@ -58,7 +58,8 @@ internal static class Program
                 }
             }
 
-            throw new InvalidDataException("Ни один адрес сервера не ответил.");
+            Console.Error.WriteLine("Ни один адрес сервера не ответил.");
+            return 1;
         }
         catch (Exception exception) when (exception is ControlPlaneException or
             InvalidDataException or HttpRequestException)
