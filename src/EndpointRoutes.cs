@@ -4,7 +4,7 @@ sealed class EndpointRoutes{//This cache reorders known server endpoints per net
  /// Route holds one address per network: Success is the last time it worked, RetryAfter is when a
  /// recent failure stops pushing it to the back.
  /// </summary>
- sealed record Route(string Address,DateTimeOffset Success,DateTimeOffset RetryAfter);string _path;Dictionary<string,List<Route>> _routes=new();
+ sealed record Route(string Address,DateTimeOffset Success,DateTimeOffset RetryAfter);string _path;OrderedDictionary<string,List<Route>> _routes=new();
  /// <summary>
  /// A missing, unreadable or malformed file leaves the cache empty; loading keeps at most 64
  /// networks and 16 routes each, the same caps Record enforces.
